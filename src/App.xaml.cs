@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SLM
+{
+    public partial class App : Application
+    {
+    }
+}
