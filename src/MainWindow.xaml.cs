@@ -217,7 +217,12 @@ namespace SLM
 
         private void UpgradeSettings()
         {
+            // The new process must not find this instance's mutex, and this WPF process must end,
+            // as Windows Forms' Restart starts the new one but does not stop this one.
+            mutex.Close();
+            notifyIcon.Dispose();
             System.Windows.Forms.Application.Restart();
+            System.Windows.Application.Current.Shutdown();
         }
 
         private void closeButton_Click(object sender, RoutedEventArgs e)
